@@ -1,0 +1,7 @@
+namespace JALVIVIK.Windows.Forms
+{
+	/// <summary>
+	/// Raised once the underlying component object is obtained, passed via args.
+	/// </summary>
+	public delegate void IUnknownObtainedEventHandler(object sender, IUnknownObtainedEventArgs args);
+}
