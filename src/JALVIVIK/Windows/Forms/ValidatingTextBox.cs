@@ -7,4 +7,8 @@ namespace JALVIVIK.Windows.Forms
 	/// Raised when input fails validation; details travel in ValidateFailedEventArgs.
 	/// </summary>
 	public delegate void ValidateFailedEventHandler(Object sender, ValidateFailedEventArgs args);
+
+	public class ValidateFailedEventArgs : EventArgs
+	{
+	}
 }

@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Teldevia.BusPro.WebSync;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace WebSync.Tests
+{
+	/// <summary>
+	/// frmMain as the program starts it, beside a WebSync.config; its private members reached by reflection.
+	/// Modal windows are answered from a timer while an action runs.
+	/// </summary>
+	internal class MainWindow : IDisposable
+	{
+		private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+
+		public readonly frmMain Form;
+		public readonly List<string> Messages = new List<string>();
+
+		// Under the test host, the program's folder is the host's: the macro templates and the config go there
+		public static readonly string ProgramFolder = Application.StartupPath;
+		public static readonly string ConfigFile = Path.Combine(ProgramFolder, "WebSync.config");
+
+		static MainWindow()
+		{
+			string sMakro = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "makro");
+			foreach (string sFile in Directory.GetFiles(sMakro, "*", SearchOption.AllDirectories))
+			{
+				string sTarget = Path.Combine(ProgramFolder, "makro", sFile.Substring(sMakro.Length + 1));
+				Directory.CreateDirectory(Path.GetDirectoryName(sTarget));
+				File.Copy(sFile, sTarget, true);
+			}
+			if (ProgramFolder.TrimEnd('/') != AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'))
+				AppDomain.CurrentDomain.ProcessExit += (s, e) => { File.Delete(ConfigFile); Directory.Delete(Path.Combine(ProgramFolder, "makro"), true); };
+		}
+
+		/// <param name="arrSettings">name, value, ... as WebSync.config holds them</param>
+		public MainWindow(params string[] arrSettings)
+		{
+			string sXml = "<Configuration>";
+			for (int i = 0; i < arrSettings.Length; i += 2)
+				sXml += "<" + arrSettings[i] + ">" + System.Security.SecurityElement.Escape(arrSettings[i + 1]) + "</" + arrSettings[i] + ">";
+			File.WriteAllText(ConfigFile, sXml + "</Configuration>");
+			Form = new frmMain();
+		}
+
+		public T Get<T>(string sField)
+		{
+			return (T)typeof(frmMain).GetField(sField, Private).GetValue(Form);
+		}
+
+		public object Call(string sMethod, params object[] arrArgs)
+		{
+			try { return typeof(frmMain).GetMethod(sMethod, Private).Invoke(Form, arrArgs); }
+			catch (TargetInvocationException ex) { throw ex.InnerException; }
+		}
+
+		/// <summary>Clicks the button while answer closes each modal window that opens; its text lands in Messages.</summary>
+		public void Click(string sButton, Func<Form, DialogResult> answer = null)
+		{
+			Form.Show();
+			Timer timer = new Timer { Interval = 50 };
+			HashSet<Form> answered = new HashSet<Form>();
+			timer.Tick += (s, e) =>
+			{
+				foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && !answered.Contains(f)).ToList())
+				{
+					answered.Add(dialog);
+					Messages.Add(TextOf(dialog));
+					dialog.DialogResult = answer != null ? answer(dialog) : DialogResult.OK;
+				}
+			};
+			timer.Start();
+			try { Call(sButton + "_Click", Form, EventArgs.Empty); }
+			finally { timer.Dispose(); }
+		}
+
+		public static string TextOf(Form dialog)
+		{
+			if (dialog is frmErrorMessage)
+				return ((frmErrorMessage)dialog).ErrorMessage;
+			FieldInfo fiText = dialog.GetType().GetField("msgbox_text", Private);
+			return fiText != null ? (string)fiText.GetValue(dialog) : dialog.Text;
+		}
+
+		public static IEnumerable<T> ControlsOf<T>(Control parent) where T : Control
+		{
+			foreach (Control control in parent.Controls)
+			{
+				if (control is T) yield return (T)control;
+				foreach (T child in ControlsOf<T>(control)) yield return child;
+			}
+		}
+
+		public void Dispose()
+		{
+			Form.Dispose();
+		}
+	}
+}
