@@ -20,6 +20,7 @@ namespace WebSync.Tests
 
 		public readonly frmMain Form;
 		public readonly List<string> Messages = new List<string>();
+		public readonly List<string> Seen = new List<string>();
 
 		// Under the test host, the program's folder is the host's: the macro templates and the config go there
 		public static readonly string ProgramFolder = Application.StartupPath;
@@ -63,19 +64,26 @@ namespace WebSync.Tests
 		public void Click(string sButton, Func<Form, DialogResult> answer = null)
 		{
 			Form.Show();
-			Timer timer = new Timer { Interval = 50 };
+			Run(() => Call(sButton + "_Click", Form, EventArgs.Empty), answer);
+		}
+
+		public void Run(Action action, Func<Form, DialogResult> answer = null)
+		{
+			Timer timer = new Timer { Interval = 1 };
 			HashSet<Form> answered = new HashSet<Form>();
 			timer.Tick += (s, e) =>
 			{
-				foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && !answered.Contains(f)).ToList())
+				foreach (Form window in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f != Form && !answered.Contains(f)).ToList())
 				{
-					answered.Add(dialog);
-					Messages.Add(TextOf(dialog));
-					dialog.DialogResult = answer != null ? answer(dialog) : DialogResult.OK;
+					answered.Add(window);
+					Seen.Add(window.GetType().Name);
+					if (!window.Modal) continue;
+					Messages.Add(TextOf(window));
+					window.DialogResult = answer != null ? answer(window) : DialogResult.OK;
 				}
 			};
 			timer.Start();
-			try { Call(sButton + "_Click", Form, EventArgs.Empty); }
+			try { action(); }
 			finally { timer.Dispose(); }
 		}
 

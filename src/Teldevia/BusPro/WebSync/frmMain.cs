@@ -504,7 +504,7 @@ namespace Teldevia.BusPro.WebSync
 
             DialogResult ret = BrowseControlDat.ShowDialog(this);
 
-            if (ret == DialogResult.OK && BrowseControlDat.FileName.ToLower().EndsWith(@"\-control.dat"))
+            if (ret == DialogResult.OK && BrowseControlDat.FileName.ToLower().EndsWith(Path.DirectorySeparatorChar + "-control.dat"))
             {
                 txtBusProMandant.Text = BrowseControlDat.FileName.Substring(0, BrowseControlDat.FileName.Length - 13);
                 txtPicturePath.Text = txtBusProMandant.Text + @"\pics";
@@ -1908,7 +1908,7 @@ namespace Teldevia.BusPro.WebSync
 					if (drArtikelpositionen.Length > 0)
 					{
 						createMakro(drAu,drArtikelpositionen,ref sbMakro,sMakroTemplate);
-						sbMakroGesamt.Append("<F9>-A-" + drAu.auftrag_id.ToString() + "<CR><CF10>DEL " + txtBusProMandant.Text + @"\-A-" + drAu.auftrag_id.ToString() + ".MAC<TAB>J<TAB>J<F2>\r\n");
+						sbMakroGesamt.Append("<F9>-A-" + drAu.auftrag_id.ToString() + "<CR><CF10>DEL " + txtBusProMandant.Text + @"\-A-" + drAu.auftrag_id.ToString() + ".mac<TAB>J<TAB>J<F2>\r\n");
 						alOrders.Add(drAu.auftrag_id);
 					}
 					saveMakroToDisk(sbMakro.ToString(),drAu);
