@@ -6,10 +6,34 @@ using System.Reflection;
 using System.Windows.Forms;
 using Teldevia.BusPro.WebSync;
 
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
-
 namespace WebSync.Tests
 {
+	/// <summary>
+	/// The program's folder for all tests: the shipped macro templates copied there, removed with the config at the end.
+	/// </summary>
+	[Xunit.CollectionDefinition("Programm")]
+	public class ProgramFolder : IDisposable, Xunit.ICollectionFixture<ProgramFolder>
+	{
+		private readonly string m_sMakro = Path.Combine(MainWindow.ProgramFolder, "makro");
+
+		public ProgramFolder()
+		{
+			string sShipped = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "makro");
+			foreach (string sFile in Directory.GetFiles(sShipped, "*", SearchOption.AllDirectories))
+			{
+				string sTarget = m_sMakro + sFile.Substring(sShipped.Length);
+				Directory.CreateDirectory(Path.GetDirectoryName(sTarget));
+				File.Copy(sFile, sTarget, true);
+			}
+		}
+
+		public void Dispose()
+		{
+			File.Delete(MainWindow.ConfigFile);
+			Directory.Delete(m_sMakro, true);
+		}
+	}
+
 	/// <summary>
 	/// frmMain as the program starts it, beside a WebSync.config; its private members reached by reflection.
 	/// Modal windows are answered from a timer while an action runs.
@@ -25,19 +49,6 @@ namespace WebSync.Tests
 		// Under the test host, the program's folder is the host's: the macro templates and the config go there
 		public static readonly string ProgramFolder = Application.StartupPath;
 		public static readonly string ConfigFile = Path.Combine(ProgramFolder, "WebSync.config");
-
-		static MainWindow()
-		{
-			string sMakro = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "makro");
-			foreach (string sFile in Directory.GetFiles(sMakro, "*", SearchOption.AllDirectories))
-			{
-				string sTarget = Path.Combine(ProgramFolder, "makro", sFile.Substring(sMakro.Length + 1));
-				Directory.CreateDirectory(Path.GetDirectoryName(sTarget));
-				File.Copy(sFile, sTarget, true);
-			}
-			if (ProgramFolder.TrimEnd('/') != AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'))
-				AppDomain.CurrentDomain.ProcessExit += (s, e) => { File.Delete(ConfigFile); Directory.Delete(Path.Combine(ProgramFolder, "makro"), true); };
-		}
 
 		/// <param name="arrSettings">name, value, ... as WebSync.config holds them</param>
 		public MainWindow(params string[] arrSettings)
@@ -93,6 +104,14 @@ namespace WebSync.Tests
 				return ((frmErrorMessage)dialog).ErrorMessage;
 			FieldInfo fiText = dialog.GetType().GetField("msgbox_text", Private);
 			return fiText != null ? (string)fiText.GetValue(dialog) : dialog.Text;
+		}
+
+		// Types the path into the file dialog's name box and presses "Open", as a user does
+		public static DialogResult Choose(Form dialog, string sPath)
+		{
+			ControlsOf<ComboBox>(dialog).Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = sPath;
+			ControlsOf<Button>(dialog).Single(b => b.Text == "Open").PerformClick();
+			return DialogResult.OK;
 		}
 
 		public static IEnumerable<T> ControlsOf<T>(Control parent) where T : Control

@@ -8,17 +8,10 @@ using Xunit;
 
 namespace WebSync.Tests
 {
+	[Collection("Programm")]
 	public class OrderTests
 	{
 		private static readonly string const_Orders = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "orders.xml");
-
-		// Types the path into the file dialog's name box and presses "Open", as a user does
-		private static DialogResult Choose(Form dialog, string sPath)
-		{
-			MainWindow.ControlsOf<ComboBox>(dialog).Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = sPath;
-			MainWindow.ControlsOf<Button>(dialog).Single(b => b.Text == "Open").PerformClick();
-			return DialogResult.OK;
-		}
 
 		[Fact]
 		public void ChoosingTheMandantFillsItCopiesTheMissingMacrosAndMakesPics()
@@ -35,7 +28,7 @@ namespace WebSync.Tests
 			{
 				using (MainWindow main = new MainWindow("BusProVersion", "7"))
 				{
-					main.Click("cmdSearchMandant", dialog => Choose(dialog, Path.Combine(mandant.Folder, "-control.dat")));
+					main.Click("cmdSearchMandant", dialog => MainWindow.Choose(dialog, Path.Combine(mandant.Folder, "-control.dat")));
 					Assert.Equal(mandant.Folder, main.Get<TextBox>("txtBusProMandant").Text);
 					Assert.Equal(mandant.Folder + @"\pics", main.Get<TextBox>("txtPicturePath").Text);
 				}

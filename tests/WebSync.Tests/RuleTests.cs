@@ -10,6 +10,7 @@ using Xunit;
 
 namespace WebSync.Tests
 {
+	[Collection("Programm")]
 	public class RuleTests
 	{
 		private static DataRow ExtraFields(string sXml)
@@ -49,6 +50,22 @@ namespace WebSync.Tests
 				Assert.Equal(1, ds.spezialpreis.Count);
 				DS_BusProData2.spezialpreisRow drSpez = ds.spezialpreis[0];
 				Assert.Equal(new object[] { 5, 2.5m, true, 10, 3m, false, 0 }, new object[] { drSpez.menge1, drSpez.preis1, drSpez.prozent1, drSpez.menge2, drSpez.preis2, drSpez.prozent2, drSpez.menge3 });
+			}
+		}
+
+		[Fact]
+		public void MissingExportFileIsAskedForAndItsNameKept()
+		{
+			Mandant mandant = new Mandant();
+			Mandant elsewhere = new Mandant(false);
+			elsewhere.Write("Export.txt", Mandant.Artikel(1, "A-1", "1.50", ""));
+			using (MainWindow main = new MainWindow("BusProMandant", mandant.Folder, "CheckBoxArtikel", "True"))
+			{
+				DS_BusProData2 ds = new DS_BusProData2();
+				main.Run(() => main.Call("loadBusProDataFiles", ds), dialog => MainWindow.Choose(dialog, Path.Combine(elsewhere.Folder, "Export.txt")));
+				Assert.Equal(new[] { "Artikel Export-Datei öffnen" }, main.Messages);
+				Assert.Equal("A-1", ds.artikel[0].artikelnummer);
+				Assert.Equal("Export.txt", main.Get<string>("m_sArtikelFile"));
 			}
 		}
 

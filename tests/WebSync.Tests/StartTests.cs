@@ -7,6 +7,7 @@ using Xunit;
 
 namespace WebSync.Tests
 {
+	[Collection("Programm")]
 	public class StartTests
 	{
 		[Fact]

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace WebSync.Tests
 {
+	[Collection("Programm")]
 	public class SyncTests
 	{
 		private const string const_Erfolg = "Synchronisation erfolgreich abgeschlossen!";

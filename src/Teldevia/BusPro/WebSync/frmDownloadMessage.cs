@@ -27,9 +27,9 @@ namespace Teldevia.BusPro.WebSync
 			// 
 			// lblMessage
 			// 
-			this.lblMessage.Location = new System.Drawing.Point(8, 16);
+			this.lblMessage.Location = new System.Drawing.Point(8, 12);
 			this.lblMessage.Name = "lblMessage";
-			this.lblMessage.Size = new System.Drawing.Size(304, 32);
+			this.lblMessage.Size = new System.Drawing.Size(304, 40);
 			this.lblMessage.TabIndex = 0;
 			this.lblMessage.Text = "Die Bestellungen werden vom BusPro WebShop heruntergeladen...";
 			this.lblMessage.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
