@@ -1,7 +1,6 @@
 // Stand-in for the online shop's server, which these machines lack: answers the SOAP calls of Sync2 on
 // an HttpListener and holds the shop's data in memory. Not the real shop server.
 using System;
-using System.IO;
 using System.Net;
 using System.Reflection;
 using System.Text;

@@ -77,39 +77,30 @@ namespace ShopServer
 		#region Artikel
 		public DataSet GetArtikelSyncInfo(Guid gSessionId)
 		{
-			checkSession(gSessionId);
-			return syncInfo(Artikel.Select(kv => new object[] { kv.Key, kv.Value.Datensatznummer, kv.Value.Checksumme }), false);
+			return syncInfo(gSessionId, Artikel, a => a.Datensatznummer, a => a.Checksumme);
 		}
 
 		public int AddArtikel(Guid gSessionId, ssArtikelData oArtikel)
 		{
-			checkSession(gSessionId);
-			int iId = m_iNextId++;
-			Artikel[iId] = oArtikel;
-			Console.WriteLine("AddArtikel: " + iId + " " + oArtikel.Artikelnummer + " " + oArtikel.Bezeichnung1 + " " + oArtikel.PreisVk);
-			return iId;
+			return add(gSessionId, "AddArtikel", Artikel, oArtikel, describe);
 		}
 
 		public bool UpdateArtikel(Guid gSessionId, ssArtikelData oArtikel)
 		{
-			checkSession(gSessionId);
-			int iId = Artikel.Single(kv => kv.Value.Datensatznummer == oArtikel.Datensatznummer).Key;
-			Artikel[iId] = oArtikel;
-			Console.WriteLine("UpdateArtikel: " + iId + " " + oArtikel.Artikelnummer + " " + oArtikel.Bezeichnung1 + " " + oArtikel.PreisVk);
-			return true;
+			return update(gSessionId, "UpdateArtikel", Artikel, oArtikel, a => a.Datensatznummer, describe);
 		}
 
 		public bool RemoveArtikel(Guid gSessionId, int[] arrIds)
 		{
-			checkSession(gSessionId);
-			foreach (int iId in arrIds)
-			{
-				Console.WriteLine("RemoveArtikel: " + iId + " " + Artikel[iId].Artikelnummer);
-				Artikel.Remove(iId);
-				foreach (ArtikelDatei datei in Dateien.Values.Where(d => d.ArtikelId == iId).ToList())
-					Dateien.Remove(datei.Id);
-			}
+			remove(gSessionId, "RemoveArtikel", Artikel, arrIds, describe);
+			foreach (ArtikelDatei datei in Dateien.Values.Where(d => arrIds.Contains(d.ArtikelId)).ToList())
+				Dateien.Remove(datei.Id);
 			return true;
+		}
+
+		private static string describe(ssArtikelData oArtikel)
+		{
+			return oArtikel.Artikelnummer + " " + oArtikel.Bezeichnung1 + " " + oArtikel.PreisVk;
 		}
 		#endregion
 
@@ -167,74 +158,49 @@ namespace ShopServer
 		#region Debitoren
 		public DataSet GetDebitorSyncInfo(Guid gSessionId)
 		{
-			checkSession(gSessionId);
-			return syncInfo(Debitoren.Select(kv => new object[] { kv.Key, kv.Value.Datensatznummer, kv.Value.Checksumme }), false);
+			return syncInfo(gSessionId, Debitoren, d => d.Datensatznummer, d => d.Checksumme);
 		}
 
 		public int AddDebitor(Guid gSessionId, ssDebitorData2 oDebitor)
 		{
-			checkSession(gSessionId);
-			int iId = m_iNextId++;
-			Debitoren[iId] = oDebitor;
-			Console.WriteLine("AddDebitor: " + iId + " " + oDebitor.Kundennummer + " " + oDebitor.Name + " " + oDebitor.Benutzername);
-			return iId;
+			return add(gSessionId, "AddDebitor", Debitoren, oDebitor, describe);
 		}
 
 		public bool UpdateDebitor(Guid gSessionId, ssDebitorData2 oDebitor)
 		{
-			checkSession(gSessionId);
-			int iId = Debitoren.Single(kv => kv.Value.Datensatznummer == oDebitor.Datensatznummer).Key;
-			Debitoren[iId] = oDebitor;
-			Console.WriteLine("UpdateDebitor: " + iId + " " + oDebitor.Kundennummer + " " + oDebitor.Name + " " + oDebitor.Benutzername);
-			return true;
+			return update(gSessionId, "UpdateDebitor", Debitoren, oDebitor, d => d.Datensatznummer, describe);
 		}
 
 		public bool RemoveDebitor(Guid gSessionId, int[] arrIds)
 		{
-			checkSession(gSessionId);
-			foreach (int iId in arrIds)
-			{
-				Console.WriteLine("RemoveDebitor: " + iId + " " + Debitoren[iId].Kundennummer);
-				Debitoren.Remove(iId);
-			}
-			return true;
+			return remove(gSessionId, "RemoveDebitor", Debitoren, arrIds, describe);
+		}
+
+		private static string describe(ssDebitorData2 oDebitor)
+		{
+			return oDebitor.Kundennummer + " " + oDebitor.Name + " " + oDebitor.Benutzername;
 		}
 		#endregion
 
 		#region Spezialpreise
 		public DataSet GetSpezialpreisSyncInfo(Guid gSessionId)
 		{
-			checkSession(gSessionId);
-			return syncInfo(Spezialpreise.Select(kv => new object[] { kv.Key, kv.Value.Datensatznummer, kv.Value.Checksumme }), false);
+			return syncInfo(gSessionId, Spezialpreise, s => s.Datensatznummer, s => s.Checksumme);
 		}
 
 		public int AddSpezialpreis(Guid gSessionId, ssSpezialpreisData oSpezialpreis)
 		{
-			checkSession(gSessionId);
-			int iId = m_iNextId++;
-			Spezialpreise[iId] = oSpezialpreis;
-			Console.WriteLine("AddSpezialpreis: " + iId + " " + describe(oSpezialpreis));
-			return iId;
+			return add(gSessionId, "AddSpezialpreis", Spezialpreise, oSpezialpreis, describe);
 		}
 
 		public bool UpdateSpezialpreis(Guid gSessionId, ssSpezialpreisData oSpezialpreis)
 		{
-			checkSession(gSessionId);
-			int iId = Spezialpreise.Single(kv => kv.Value.Datensatznummer == oSpezialpreis.Datensatznummer).Key;
-			Spezialpreise[iId] = oSpezialpreis;
-			Console.WriteLine("UpdateSpezialpreis: " + iId + " " + describe(oSpezialpreis));
-			return true;
+			return update(gSessionId, "UpdateSpezialpreis", Spezialpreise, oSpezialpreis, s => s.Datensatznummer, describe);
 		}
 
 		public bool RemoveSpezialpreis(Guid gSessionId, int[] arrIds)
 		{
-			checkSession(gSessionId);
-			foreach (int iId in arrIds)
-			{
-				Console.WriteLine("RemoveSpezialpreis: " + iId + " " + describe(Spezialpreise[iId]));
-				Spezialpreise.Remove(iId);
-			}
-			return true;
+			return remove(gSessionId, "RemoveSpezialpreis", Spezialpreise, arrIds, describe);
 		}
 
 		private static string describe(ssSpezialpreisData oSpez)
@@ -273,6 +239,42 @@ namespace ShopServer
 		}
 		#endregion
 
+		#region Datensätze
+		private int add<T>(Guid gSessionId, string sCall, Dictionary<int, T> store, T oData, Func<T, string> describe)
+		{
+			checkSession(gSessionId);
+			int iId = m_iNextId++;
+			store[iId] = oData;
+			Console.WriteLine(sCall + ": " + iId + " " + describe(oData));
+			return iId;
+		}
+
+		private bool update<T>(Guid gSessionId, string sCall, Dictionary<int, T> store, T oData, Func<T, int> datensatznummer, Func<T, string> describe)
+		{
+			checkSession(gSessionId);
+			int iId = store.Single(kv => datensatznummer(kv.Value) == datensatznummer(oData)).Key;
+			store[iId] = oData;
+			Console.WriteLine(sCall + ": " + iId + " " + describe(oData));
+			return true;
+		}
+
+		private bool remove<T>(Guid gSessionId, string sCall, Dictionary<int, T> store, int[] arrIds, Func<T, string> describe)
+		{
+			checkSession(gSessionId);
+			foreach (int iId in arrIds)
+			{
+				Console.WriteLine(sCall + ": " + iId + " " + describe(store[iId]));
+				store.Remove(iId);
+			}
+			return true;
+		}
+
+		private DataSet syncInfo<T>(Guid gSessionId, Dictionary<int, T> store, Func<T, int> datensatznummer, Func<T, string> checksumme)
+		{
+			checkSession(gSessionId);
+			return syncInfo(store.Select(kv => new object[] { kv.Key, datensatznummer(kv.Value), checksumme(kv.Value) }), false);
+		}
+
 		// The table "syncinfo": id, datensatznummer, checksumme, for files also datei_nummer, bild_groesse_id, sync_state
 		private static DataSet syncInfo(IEnumerable<object[]> rows, bool bDateien)
 		{
@@ -291,5 +293,6 @@ namespace ShopServer
 				dt.Rows.Add(row);
 			return ds;
 		}
+		#endregion
 	}
 }
