@@ -83,6 +83,21 @@ namespace WebSync.Tests
 		}
 
 		[Fact]
+		public void MandantsOwnTemplateIsUsedAndAFaultInItEndsTheSyncWithItsMessage()
+		{
+			Mandant mandant = new Mandant();
+			mandant.Write("orders.mtp", "{POS}[menge]{/POS}[gibtsnicht]");
+			using (Shop shop = new Shop(const_Orders))
+			using (MainWindow main = shop.Window(mandant, "Bestellungen"))
+			{
+				main.Click("cmdStartSync", dialog => DialogResult.No);
+				Assert.Equal(new[] { "Wärend der Synchronisation ist ein unbekannter Fehler aufgetreten!\r\n\r\nWeitere Informationen anzeigen?" }, main.Messages);
+				Assert.Equal("{POS}[menge]{/POS}[gibtsnicht]", File.ReadAllText(Path.Combine(mandant.Folder, "orders.mtp")));
+				Assert.Empty(Directory.GetFiles(mandant.Folder, "-A*"));
+			}
+		}
+
+		[Fact]
 		public void DownloadModeWritesTheOrderMacrosWhileItsWindowShowsAndCloses()
 		{
 			Mandant mandant = new Mandant();
