@@ -98,6 +98,7 @@ namespace WebSync.Tests
 			finally { timer.Dispose(); }
 		}
 
+		// The error window's text, the text of Mono's message box (its field msgbox_text), else the title
 		public static string TextOf(Form dialog)
 		{
 			if (dialog is frmErrorMessage)

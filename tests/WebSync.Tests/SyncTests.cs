@@ -48,7 +48,7 @@ namespace WebSync.Tests
 				ShopService.ArtikelDatei pdf = shop.Service.Dateien.Values.Single(d => !d.IstBild);
 				Assert.Equal(new object[] { "daten.pdf", "application/pdf", 2, 0 }, new object[] { pdf.Filename, pdf.MimeType, pdf.DateiNummer, pdf.BildGroesseId });
 				Assert.Equal(arrPdf, pdf.Data);
-				ssShopSizes(shop, new Size(80, 60), new Size(200, 150), new Size(640, 480));
+				AssertPictureSizes(shop, new Size(80, 60), new Size(200, 150), new Size(640, 480));
 
 				// Second run: A-100 dearer, with a new picture and without the pdf; A-200 unchanged; A-300 gone
 				main.Messages.Clear();
@@ -59,12 +59,12 @@ namespace WebSync.Tests
 				Assert.Equal(new[] { 1, 0, 3, 0, 1 }, new[] { "UpdateArtikel", "AddArtikel", "UpdateArtikelDatei", "AddArtikelDatei", "RemoveArtikelDatei" }.Select(s => Count(sLog, s)));
 				Assert.Equal(new[] { "A-100", "A-200" }, shop.Service.Artikel.Values.Select(a => a.Artikelnummer).OrderBy(s => s));
 				Assert.Equal(4.50m, shop.Service.Artikel[iArtikelId].PreisVk);
-				ssShopSizes(shop, new Size(60, 80), new Size(150, 200), new Size(360, 480));
+				AssertPictureSizes(shop, new Size(60, 80), new Size(150, 200), new Size(360, 480));
 			}
 		}
 
 		// The shop holds the picture in its three sizes, as JPEG, aspect kept
-		private static void ssShopSizes(Shop shop, params Size[] arrSizes)
+		private static void AssertPictureSizes(Shop shop, params Size[] arrSizes)
 		{
 			ShopService.ArtikelDatei[] arrBilder = shop.Service.Dateien.Values.Where(d => d.IstBild).OrderBy(d => d.BildGroesseId).ToArray();
 			Assert.Equal(new[] { 1, 2, 3 }, arrBilder.Select(d => d.BildGroesseId));
