@@ -123,11 +123,13 @@ namespace WebSync.Tests
 			{
 				Func<System.Data.DataRow, string, string> replace = (dr, sTemplate) => (string)main.Call("replaceMakroValues", dr, sTemplate, drAuftrag.kundennummer.Length == 0);
 				Assert.Equal("? K? 12.5 a<CR>b|a\r\nb||xNeuy", replace(drAuftrag, "[kundennummer] [kundennummer,K] [versandkosten] [custom_notiz,replacecr]|[custom_notiz]|[custom_fehlt]|x[name]y"));
+				Assert.Equal("Neu|a<CR>b", replace(drAuftrag, "[name;n]|[custom_notiz,replacecr;n]"));
 				Assert.Equal("2.5 A-1", replace(drPosition, "[menge] [artikelnummer]"));
 				drAuftrag.kundennummer = "10001";
 				drAuftrag.versandkosten = 9m;
 				drPosition.menge = 3m;
 				Assert.Equal("10001 10001 9", replace(drAuftrag, "[kundennummer] [kundennummer,K] [versandkosten]"));
+				Assert.Equal("x|y|Neu", replace(drAuftrag, "x[name;n]|[custom_notiz;n]y|[name]"));
 				Assert.Equal("3", replace(drPosition, "[menge]"));
 			}
 		}

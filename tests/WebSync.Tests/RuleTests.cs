@@ -5,6 +5,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using Teldevia.BusPro.SyncData;
 using Xunit;
 
@@ -54,7 +55,7 @@ namespace WebSync.Tests
 		}
 
 		[Fact]
-		public void MissingExportFileIsAskedForAndItsNameKept()
+		public void MissingExportFileIsAskedForItsNameKeptAndSkippedWhenCancelled()
 		{
 			Mandant mandant = new Mandant();
 			Mandant elsewhere = new Mandant(false);
@@ -62,8 +63,12 @@ namespace WebSync.Tests
 			using (MainWindow main = new MainWindow("BusProMandant", mandant.Folder, "CheckBoxArtikel", "True"))
 			{
 				DS_BusProData2 ds = new DS_BusProData2();
+				main.Run(() => main.Call("loadBusProDataFiles", ds), dialog => DialogResult.Cancel);
+				Assert.Equal(0, ds.artikel.Count);
+				Assert.Equal("Artikel.txt", main.Get<string>("m_sArtikelFile"));
+
 				main.Run(() => main.Call("loadBusProDataFiles", ds), dialog => MainWindow.Choose(dialog, Path.Combine(elsewhere.Folder, "Export.txt")));
-				Assert.Equal(new[] { "Artikel Export-Datei öffnen" }, main.Messages);
+				Assert.Equal(new[] { "Artikel Export-Datei öffnen", "Artikel Export-Datei öffnen" }, main.Messages);
 				Assert.Equal("A-1", ds.artikel[0].artikelnummer);
 				Assert.Equal("Export.txt", main.Get<string>("m_sArtikelFile"));
 			}

@@ -1039,10 +1039,14 @@ namespace Teldevia.BusPro.WebSync
                 FromCreateFile.FilterIndex = 0;
                 FromCreateFile.InitialDirectory = txtBusProMandant.Text;
                 if (FromCreateFile.ShowDialog(this) == DialogResult.OK)
+                {
                     sFile = FromCreateFile.FileName;
 
-                FileInfo fi = new FileInfo(FromCreateFile.FileName);
-                m_sArtikelFile = fi.Name;
+                    FileInfo fi = new FileInfo(FromCreateFile.FileName);
+                    m_sArtikelFile = fi.Name;
+                }
+                else
+                    sFile = "";
             }
             else
                 sFile = txtBusProMandant.Text + @"\" + sFile;
@@ -1051,6 +1055,7 @@ namespace Teldevia.BusPro.WebSync
             {
                 StreamReader sr = new StreamReader(sFile, Encoding.Default);
                 string sMyFileContents = sr.ReadToEnd();
+                sr.Close();
 
                 Regex srqRegExSrqList = new Regex(@"\x7EITEMREC\x7E(?<1>([^\x7E]|\x7E[^E]|\x7EE[^N]|\x7EEN[^D]|\x7EEND[^R]|\x7EENDR[^E]|\x7EENDRE[^C]|\x7EENDREC[^\x7E])*)\x7EENDREC\x7E", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
                 Regex srqRegTegEx = new Regex(@"(?:\x7E\x7E)", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
@@ -1123,7 +1128,6 @@ namespace Teldevia.BusPro.WebSync
                         dsBusProData.artikel.AddartikelRow(nArtikelRow);
                     }
                 }
-                sr.Close();
             }
         }
 
@@ -1401,7 +1405,6 @@ namespace Teldevia.BusPro.WebSync
 
             MemoryStream m = new MemoryStream(bSrcImage);
             srcBmp = Image.FromStream(m);
-            m.Close();
 
             float aspekt = Convert.ToSingle(srcBmp.Width) / Convert.ToSingle(srcBmp.Height);
             float aspekt2 = Convert.ToSingle(iNewMaxWidth) / Convert.ToSingle(iNewMaxHeight);
@@ -1417,11 +1420,14 @@ namespace Teldevia.BusPro.WebSync
             g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             g.DrawImage(srcBmp, new Rectangle(0,0,iNewWidth,iNewHeight), 0, 0, srcBmp.Width, srcBmp.Height, GraphicsUnit.Pixel);
             g.Dispose();
+            srcBmp.Dispose();
+            m.Close();
 
             MemoryStream destStream = new MemoryStream();
             System.Drawing.Imaging.EncoderParameters arrEncParams = new System.Drawing.Imaging.EncoderParameters(1);
             arrEncParams.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality,70L);
             destBmp.Save(destStream,getEncoderInfo("image/jpeg"),arrEncParams);
+            destBmp.Dispose();
 
             byte[] arrNewImage = destStream.ToArray();
             destStream.Close();
@@ -1554,10 +1560,14 @@ namespace Teldevia.BusPro.WebSync
                 FromCreateFile.FilterIndex = 0;
                 FromCreateFile.InitialDirectory = txtBusProMandant.Text;
                 if (FromCreateFile.ShowDialog(this) == DialogResult.OK)
+                {
                     sFile = FromCreateFile.FileName;
 
-                FileInfo fi = new FileInfo(FromCreateFile.FileName);
-                m_sDebitorFile = fi.Name;
+                    FileInfo fi = new FileInfo(FromCreateFile.FileName);
+                    m_sDebitorFile = fi.Name;
+                }
+                else
+                    sFile = "";
             }
             else
                 sFile = txtBusProMandant.Text + @"\" + sFile;
@@ -1565,6 +1575,7 @@ namespace Teldevia.BusPro.WebSync
             {
                 StreamReader sr = new StreamReader(sFile, Encoding.Default);
                 string sMyFileContents = sr.ReadToEnd();
+                sr.Close();
                 Regex srqRegExSrqList = new Regex(@"\x7ECUSTREC\x7E(?<1>([^\x7E]|\x7E[^E]|\x7EE[^N]|\x7EEN[^D]|\x7EEND[^R]|\x7EENDR[^E]|\x7EENDRE[^C]|\x7EENDREC[^\x7E])*)\x7EENDREC\x7E", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
                 Regex srqRegTegEx = new Regex(@"(?:\x7E\x7E)", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
 
@@ -1642,7 +1653,6 @@ namespace Teldevia.BusPro.WebSync
                         dsBusProData.debitor.AdddebitorRow(nDebitorRow);
                     }
                 }
-                sr.Close();
             }
         }
 
@@ -1736,10 +1746,14 @@ namespace Teldevia.BusPro.WebSync
                 FromCreateFile.FilterIndex = 0;
                 FromCreateFile.InitialDirectory = txtBusProMandant.Text;
                 if (FromCreateFile.ShowDialog(this) == DialogResult.OK)
+                {
                     sFile = FromCreateFile.FileName;
 
-                FileInfo fi = new FileInfo(FromCreateFile.FileName);
-                m_sSpezpreisFile = fi.Name;
+                    FileInfo fi = new FileInfo(FromCreateFile.FileName);
+                    m_sSpezpreisFile = fi.Name;
+                }
+                else
+                    sFile = "";
             }
             else
                 sFile = txtBusProMandant.Text + @"\" + sFile;
@@ -1747,6 +1761,7 @@ namespace Teldevia.BusPro.WebSync
             {
                 StreamReader sr = new StreamReader(sFile, Encoding.Default);
                 string sMyFileContents = sr.ReadToEnd();
+                sr.Close();
                 Regex srqRegExSrqList = new Regex(@"\x7ECPRCREC\x7E(?<1>([^\x7E]|\x7E[^E]|\x7EE[^N]|\x7EEN[^D]|\x7EEND[^R]|\x7EENDR[^E]|\x7EENDRE[^C]|\x7EENDREC[^\x7E])*)\x7EENDREC\x7E", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
                 Regex srqRegTegEx = new Regex(@"(?:\x7E\x7E)", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
 
@@ -1802,7 +1817,6 @@ namespace Teldevia.BusPro.WebSync
 
                     }
                 }
-                sr.Close();
             }
 		}
 
@@ -2011,7 +2025,7 @@ namespace Teldevia.BusPro.WebSync
 				string sAfterPos = sMakroTemplate.Substring(m.Index + m.Length,sMakroTemplate.Length - m.Index - m.Length);
 				#endregion
 
-				#region Wenn noch kein Debitor angelegt wurde, Debitorenfelder entfernen
+				#region Wenn schon ein Debitor angelegt wurde, Debitorenfelder (;n) entfernen
 				bool bIsNewCustomer = false;
 				if (drAuftrag.kundennummer.Length == 0) bIsNewCustomer = true;
 				#endregion
@@ -2127,7 +2141,7 @@ namespace Teldevia.BusPro.WebSync
 						string sCustomPropKey = m.Groups[1].Value.Substring(7);
 						if (htProp.Contains(sCustomPropKey))
 						{
-							if ((bIgnoreOnDebitorFilled && bIsNewCustomer) || (!bIsNewCustomer || !bIgnoreOnDebitorFilled))
+							if ((bIgnoreOnDebitorFilled && bIsNewCustomer) || !bIgnoreOnDebitorFilled)
 							{
 								if (m.Groups.Count > 2
 									&& m.Groups[2].Value != null
@@ -2144,7 +2158,7 @@ namespace Teldevia.BusPro.WebSync
 				}
 				else
 				{
-					if ((bIgnoreOnDebitorFilled && bIsNewCustomer) || (!bIsNewCustomer || !bIgnoreOnDebitorFilled))
+					if ((bIgnoreOnDebitorFilled && bIsNewCustomer) || !bIgnoreOnDebitorFilled)
 						sbMakro.Append(dr[m.Groups[1].Value].ToString());
 				}
 				lastindex = m.Index + m.Length;
@@ -2279,6 +2293,10 @@ namespace Teldevia.BusPro.WebSync
             }
             catch
             {
+                radioBusPro7.Checked = true;
+                m_sArtikelFile = "Artikel.txt";
+                m_sDebitorFile = "Debitor.txt";
+                m_sSpezpreisFile = "Spezialpreise.txt";
             }
 		}
 		
