@@ -593,15 +593,15 @@ namespace Teldevia.BusPro.WebSync
 
 		private void cmdBrowseAccessDb_Click(object sender, System.EventArgs e)
 		{
-			OpenFileDialog BrowseControlDat = new OpenFileDialog();
-			BrowseControlDat.CheckFileExists = true;
-			BrowseControlDat.Title = "Access Datei mit Link auf BusPro Mandant auswählen";
-			BrowseControlDat.CheckPathExists = true;
-			BrowseControlDat.Filter = "Access Dateien (*.mdb)|*.mdb";
+			OpenFileDialog BrowseAccessDb = new OpenFileDialog();
+			BrowseAccessDb.CheckFileExists = true;
+			BrowseAccessDb.Title = "Access Datei mit Link auf BusPro Mandant auswählen";
+			BrowseAccessDb.CheckPathExists = true;
+			BrowseAccessDb.Filter = "Access Dateien (*.mdb)|*.mdb";
 
-			DialogResult ret = BrowseControlDat.ShowDialog(this);
+			DialogResult ret = BrowseAccessDb.ShowDialog(this);
 			if (ret == DialogResult.OK)
-				txtAccessDb.Text = BrowseControlDat.FileName;
+				txtAccessDb.Text = BrowseAccessDb.FileName;
 		}
 
         private void cmdSearchPicturePath_Click(object sender, System.EventArgs e)
@@ -1033,16 +1033,16 @@ namespace Teldevia.BusPro.WebSync
 
             if (!File.Exists(txtBusProMandant.Text + @"\" + sFile))
             {
-                OpenFileDialog FromCreateFile = new OpenFileDialog();
-                FromCreateFile.Title= "Artikel Export-Datei öffnen";
-                FromCreateFile.Filter = "Text Dateien (*.txt)|*.txt|Alle Dateien (*.*)|*.*";
-                FromCreateFile.FilterIndex = 0;
-                FromCreateFile.InitialDirectory = txtBusProMandant.Text;
-                if (FromCreateFile.ShowDialog(this) == DialogResult.OK)
+                OpenFileDialog BrowseExportFile = new OpenFileDialog();
+                BrowseExportFile.Title= "Artikel Export-Datei öffnen";
+                BrowseExportFile.Filter = "Text Dateien (*.txt)|*.txt|Alle Dateien (*.*)|*.*";
+                BrowseExportFile.FilterIndex = 0;
+                BrowseExportFile.InitialDirectory = txtBusProMandant.Text;
+                if (BrowseExportFile.ShowDialog(this) == DialogResult.OK)
                 {
-                    sFile = FromCreateFile.FileName;
+                    sFile = BrowseExportFile.FileName;
 
-                    FileInfo fi = new FileInfo(FromCreateFile.FileName);
+                    FileInfo fi = new FileInfo(BrowseExportFile.FileName);
                     m_sArtikelFile = fi.Name;
                 }
                 else
@@ -1057,17 +1057,17 @@ namespace Teldevia.BusPro.WebSync
                 string sMyFileContents = sr.ReadToEnd();
                 sr.Close();
 
-                Regex srqRegExSrqList = new Regex(@"\x7EITEMREC\x7E(?<1>([^\x7E]|\x7E[^E]|\x7EE[^N]|\x7EEN[^D]|\x7EEND[^R]|\x7EENDR[^E]|\x7EENDRE[^C]|\x7EENDREC[^\x7E])*)\x7EENDREC\x7E", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
-                Regex srqRegTegEx = new Regex(@"(?:\x7E\x7E)", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
+                Regex srqRegExRecord = new Regex(@"\x7EITEMREC\x7E(?<1>([^\x7E]|\x7E[^E]|\x7EE[^N]|\x7EEN[^D]|\x7EEND[^R]|\x7EENDR[^E]|\x7EENDRE[^C]|\x7EENDREC[^\x7E])*)\x7EENDREC\x7E", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
+                Regex srqRegExFieldSplit = new Regex(@"(?:\x7E\x7E)", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
 
 
                 // Matches the Regular Expression
-                for (Match srqMatch = srqRegExSrqList.Match(sMyFileContents);srqMatch.Success; srqMatch = srqMatch.NextMatch())
+                for (Match srqMatch = srqRegExRecord.Match(sMyFileContents);srqMatch.Success; srqMatch = srqMatch.NextMatch())
                 {
                     Application.DoEvents();
 
                     // Split on ~~ (that is only a single ~)
-                    string[] substrings = srqRegTegEx.Split(srqMatch.Groups[1].Value);
+                    string[] substrings = srqRegExFieldSplit.Split(srqMatch.Groups[1].Value);
 
                     if (substrings.Length >= 27)
                     {
@@ -1554,16 +1554,16 @@ namespace Teldevia.BusPro.WebSync
 			
             if (!File.Exists(txtBusProMandant.Text + @"\" + m_sDebitorFile))
             {
-                OpenFileDialog FromCreateFile = new OpenFileDialog();
-                FromCreateFile.Title= "Debitor Export-Datei öffnen";
-                FromCreateFile.Filter = "Text Dateien (*.txt)|*.txt|Alle Dateien (*.*)|*.*";
-                FromCreateFile.FilterIndex = 0;
-                FromCreateFile.InitialDirectory = txtBusProMandant.Text;
-                if (FromCreateFile.ShowDialog(this) == DialogResult.OK)
+                OpenFileDialog BrowseExportFile = new OpenFileDialog();
+                BrowseExportFile.Title= "Debitor Export-Datei öffnen";
+                BrowseExportFile.Filter = "Text Dateien (*.txt)|*.txt|Alle Dateien (*.*)|*.*";
+                BrowseExportFile.FilterIndex = 0;
+                BrowseExportFile.InitialDirectory = txtBusProMandant.Text;
+                if (BrowseExportFile.ShowDialog(this) == DialogResult.OK)
                 {
-                    sFile = FromCreateFile.FileName;
+                    sFile = BrowseExportFile.FileName;
 
-                    FileInfo fi = new FileInfo(FromCreateFile.FileName);
+                    FileInfo fi = new FileInfo(BrowseExportFile.FileName);
                     m_sDebitorFile = fi.Name;
                 }
                 else
@@ -1576,16 +1576,16 @@ namespace Teldevia.BusPro.WebSync
                 StreamReader sr = new StreamReader(sFile, Encoding.Default);
                 string sMyFileContents = sr.ReadToEnd();
                 sr.Close();
-                Regex srqRegExSrqList = new Regex(@"\x7ECUSTREC\x7E(?<1>([^\x7E]|\x7E[^E]|\x7EE[^N]|\x7EEN[^D]|\x7EEND[^R]|\x7EENDR[^E]|\x7EENDRE[^C]|\x7EENDREC[^\x7E])*)\x7EENDREC\x7E", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
-                Regex srqRegTegEx = new Regex(@"(?:\x7E\x7E)", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
+                Regex srqRegExRecord = new Regex(@"\x7ECUSTREC\x7E(?<1>([^\x7E]|\x7E[^E]|\x7EE[^N]|\x7EEN[^D]|\x7EEND[^R]|\x7EENDR[^E]|\x7EENDRE[^C]|\x7EENDREC[^\x7E])*)\x7EENDREC\x7E", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
+                Regex srqRegExFieldSplit = new Regex(@"(?:\x7E\x7E)", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
 
                 // Matches the Regular Expression
-                for (Match srqMatch = srqRegExSrqList.Match(sMyFileContents);srqMatch.Success; srqMatch = srqMatch.NextMatch())
+                for (Match srqMatch = srqRegExRecord.Match(sMyFileContents);srqMatch.Success; srqMatch = srqMatch.NextMatch())
                 {
                     Application.DoEvents();
 
                     // Split on ~~ (that is only a single ~)
-                    string[] substrings = srqRegTegEx.Split(srqMatch.Groups[1].Value);
+                    string[] substrings = srqRegExFieldSplit.Split(srqMatch.Groups[1].Value);
 
                     if (substrings.Length >= 18)
                     {
@@ -1740,16 +1740,16 @@ namespace Teldevia.BusPro.WebSync
 
             if (!File.Exists(txtBusProMandant.Text + @"\" + sFile))
             {
-                OpenFileDialog FromCreateFile = new OpenFileDialog();
-                FromCreateFile.Title= "Spezialpreise Export-Datei öffnen";
-                FromCreateFile.Filter = "Text Dateien (*.txt)|*.txt|Alle Dateien (*.*)|*.*";
-                FromCreateFile.FilterIndex = 0;
-                FromCreateFile.InitialDirectory = txtBusProMandant.Text;
-                if (FromCreateFile.ShowDialog(this) == DialogResult.OK)
+                OpenFileDialog BrowseExportFile = new OpenFileDialog();
+                BrowseExportFile.Title= "Spezialpreise Export-Datei öffnen";
+                BrowseExportFile.Filter = "Text Dateien (*.txt)|*.txt|Alle Dateien (*.*)|*.*";
+                BrowseExportFile.FilterIndex = 0;
+                BrowseExportFile.InitialDirectory = txtBusProMandant.Text;
+                if (BrowseExportFile.ShowDialog(this) == DialogResult.OK)
                 {
-                    sFile = FromCreateFile.FileName;
+                    sFile = BrowseExportFile.FileName;
 
-                    FileInfo fi = new FileInfo(FromCreateFile.FileName);
+                    FileInfo fi = new FileInfo(BrowseExportFile.FileName);
                     m_sSpezpreisFile = fi.Name;
                 }
                 else
@@ -1762,16 +1762,16 @@ namespace Teldevia.BusPro.WebSync
                 StreamReader sr = new StreamReader(sFile, Encoding.Default);
                 string sMyFileContents = sr.ReadToEnd();
                 sr.Close();
-                Regex srqRegExSrqList = new Regex(@"\x7ECPRCREC\x7E(?<1>([^\x7E]|\x7E[^E]|\x7EE[^N]|\x7EEN[^D]|\x7EEND[^R]|\x7EENDR[^E]|\x7EENDRE[^C]|\x7EENDREC[^\x7E])*)\x7EENDREC\x7E", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
-                Regex srqRegTegEx = new Regex(@"(?:\x7E\x7E)", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
+                Regex srqRegExRecord = new Regex(@"\x7ECPRCREC\x7E(?<1>([^\x7E]|\x7E[^E]|\x7EE[^N]|\x7EEN[^D]|\x7EEND[^R]|\x7EENDR[^E]|\x7EENDRE[^C]|\x7EENDREC[^\x7E])*)\x7EENDREC\x7E", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
+                Regex srqRegExFieldSplit = new Regex(@"(?:\x7E\x7E)", RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
 
                 // Matches the Regular Expression
-                for (Match srqMatch = srqRegExSrqList.Match(sMyFileContents);srqMatch.Success; srqMatch = srqMatch.NextMatch())
+                for (Match srqMatch = srqRegExRecord.Match(sMyFileContents);srqMatch.Success; srqMatch = srqMatch.NextMatch())
                 {
                     Application.DoEvents();
 
                     // Split on ~~ (that is only a single ~)
-                    string[] substrings = srqRegTegEx.Split(srqMatch.Groups[1].Value);
+                    string[] substrings = srqRegExFieldSplit.Split(srqMatch.Groups[1].Value);
                     if (substrings.Length == 36)
                     {
                         DS_BusProData2.spezialpreisRow nSpezialpreisRow = dsBusProData.spezialpreis.NewspezialpreisRow();
@@ -1940,13 +1940,13 @@ namespace Teldevia.BusPro.WebSync
 			if (File.Exists(txtBusProMandant.Text + @"\-AIMP.mac"))
 			{
 				FileStream fs = new FileStream(txtBusProMandant.Text + @"\-AIMP.mac", FileMode.Open,FileAccess.Read);
-				byte[] arrImageData = new byte[Convert.ToInt32(fs.Length)];
-				fs.Read(arrImageData,0,arrImageData.Length);
+				byte[] arrMakroData = new byte[Convert.ToInt32(fs.Length)];
+				fs.Read(arrMakroData,0,arrMakroData.Length);
 				fs.Close();
 
-				string sMakroContent = Encoding.Default.GetString(arrImageData,128,arrImageData.Length - 128);
-				Regex srqRegExSrqList = new Regex(@"<F9>-A-(?<auftragid>[^<]*)<CR><CF10>DEL\s+(?<pfad>[^<]*)<TAB>J<TAB>J<F2>", RegexOptions.IgnoreCase|RegexOptions.Multiline|RegexOptions.ExplicitCapture);
-				for (Match srqMatch = srqRegExSrqList.Match(sMakroContent);srqMatch.Success; srqMatch = srqMatch.NextMatch())
+				string sMakroContent = Encoding.Default.GetString(arrMakroData,128,arrMakroData.Length - 128);
+				Regex srqRegExOrderMakro = new Regex(@"<F9>-A-(?<auftragid>[^<]*)<CR><CF10>DEL\s+(?<pfad>[^<]*)<TAB>J<TAB>J<F2>", RegexOptions.IgnoreCase|RegexOptions.Multiline|RegexOptions.ExplicitCapture);
+				for (Match srqMatch = srqRegExOrderMakro.Match(sMakroContent);srqMatch.Success; srqMatch = srqMatch.NextMatch())
 				{
 					string sAuftragId = srqMatch.Groups["auftragid"].Value;
 					string sMacroPath = srqMatch.Groups["pfad"].Value;
@@ -2051,9 +2051,9 @@ namespace Teldevia.BusPro.WebSync
 			StringBuilder sbMakro = new StringBuilder();
 			
 			// Match all Placeholders in Macro-Template
-			Regex srqRegExPosStart = new Regex(@"\x5B(?<1>[^\x5D,;]*),?(?<2>[^\x5D;]*);?(?<3>[^\x5D]*)\x5D",RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
+			Regex srqRegExPlaceholder = new Regex(@"\x5B(?<1>[^\x5D,;]*),?(?<2>[^\x5D;]*);?(?<3>[^\x5D]*)\x5D",RegexOptions.IgnoreCase|RegexOptions.ExplicitCapture);
 			int lastindex = 0;
-			for (Match m = srqRegExPosStart.Match(sTemplate);m.Success; m = m.NextMatch())
+			for (Match m = srqRegExPlaceholder.Match(sTemplate);m.Success; m = m.NextMatch())
 			{
 				bool	bIgnoreOnDebitorFilled = false;
 
