@@ -1106,7 +1106,7 @@ namespace Teldevia.BusPro.WebSync
                         {
                             DataTable dtTemp = new DataTable("tabFields");
                             for (int i = 27; i < substrings.Length; i++)
-                                dtTemp.Columns.Add("f" + Convert.ToInt32(i-26).ToString(),typeof(string));
+                                dtTemp.Columns.Add("f" + (i-26).ToString(),typeof(string));
                             DataRow drTemp = dtTemp.NewRow();
                             for (int i = 27; i < substrings.Length; i++)
                                 drTemp[i-27] = substrings[i];
@@ -1156,7 +1156,7 @@ namespace Teldevia.BusPro.WebSync
 					if (((string)drSyncInfos[0]["checksumme"]).CompareTo(ssArtBus.Checksumme) != 0)
 					{
                         this.m_sbPanelInfo.Text = "Aktualisierung von Artikel " + ssArtBus.Artikelnummer + "...";
-						bool bUpdated = m_Sync.UpdateArtikel(m_gSessionId,ssArtBus);
+						m_Sync.UpdateArtikel(m_gSessionId,ssArtBus);
                         if (arBus.beschreibung.Length > 0) processArtikelDatei((int)drSyncInfos[0]["id"], arBus.datensatznummer, arBus); // must do, because of description could has changed!
 					}
                     else
@@ -1178,7 +1178,7 @@ namespace Teldevia.BusPro.WebSync
             {
                 this.m_sbPanelInfo.Text = "Löschen von Artikel...";
                 int[] arrArtIdsToRemove = (int[])alArtIdsToRemove.ToArray(typeof(int));
-                bool bRemoved = m_Sync.RemoveArtikel(m_gSessionId,arrArtIdsToRemove);
+                m_Sync.RemoveArtikel(m_gSessionId,arrArtIdsToRemove);
             }
 		}
 		
@@ -1234,8 +1234,7 @@ namespace Teldevia.BusPro.WebSync
             else
                 dsSyncInfoFiles = m_dsSyncInfoFiles;
 			
-            string sDescription = drArtikel.beschreibung;
-            ArrayList srqFilenameList = this.getFilesInArtikelDescription(sDescription);
+            ArrayList srqFilenameList = this.getFilesInArtikelDescription(drArtikel.beschreibung);
             if (srqFilenameList.Count > 0 || dsSyncInfoFiles.Tables["syncinfo"].Rows.Count > 0)
             {
                 DataTable dtSyncInfoFiles = dsSyncInfoFiles.Tables["syncinfo"];
@@ -1273,7 +1272,6 @@ namespace Teldevia.BusPro.WebSync
 									{
 										foreach (DataRow drBild in drDatei)
 										{
-											bool bUpdated = false;
 											int iImageWidth = 0;
 											int iImageHeight = 0;
 											int iImageNr = 0;
@@ -1299,7 +1297,7 @@ namespace Teldevia.BusPro.WebSync
 											}
 
 											this.m_sbPanelInfo.Text = "Bild \"" + sFilename + "\" wird übertragen...";
-											bUpdated = m_Sync.UpdateArtikelDatei(m_gSessionId,iArtikelId,(int)drBild["id"],bIstBild,iImageNr,i,sFilename,sMimeType,
+											m_Sync.UpdateArtikelDatei(m_gSessionId,iArtikelId,(int)drBild["id"],bIstBild,iImageNr,i,sFilename,sMimeType,
                                                 resizeImage(arrImageData,iImageWidth,iImageHeight),sChecksum);
 
 											drBild["sync_state"] = 1;
@@ -1316,12 +1314,12 @@ namespace Teldevia.BusPro.WebSync
 									this.m_sbPanelInfo.Text = "Bild \"" + sFilename + "\" wird übertragen...";
 									foreach(DataRow drBild in drDatei)
 									{
-										bool bRemoved = m_Sync.RemoveArtikelDatei(m_gSessionId,iArtikelId,(int)drBild["id"]);
+										m_Sync.RemoveArtikelDatei(m_gSessionId,iArtikelId,(int)drBild["id"]);
 										drBild["sync_state"] = 1;
 									}
-									int iNewId = m_Sync.AddArtikelDatei(m_gSessionId,iArtikelId,bIstBild,1,i,sFilename,sMimeType,resizeImage(arrImageData,m_ShopInfo.BildBreite1,m_ShopInfo.BildHoehe1),sChecksum);
-									iNewId = m_Sync.AddArtikelDatei(m_gSessionId,iArtikelId,bIstBild,2,i,sFilename,sMimeType,resizeImage(arrImageData,m_ShopInfo.BildBreite2,m_ShopInfo.BildHoehe2),sChecksum);
-									iNewId = m_Sync.AddArtikelDatei(m_gSessionId,iArtikelId,bIstBild,3,i,sFilename,sMimeType,resizeImage(arrImageData,m_ShopInfo.BildBreite3,m_ShopInfo.BildHoehe3),sChecksum);
+									m_Sync.AddArtikelDatei(m_gSessionId,iArtikelId,bIstBild,1,i,sFilename,sMimeType,resizeImage(arrImageData,m_ShopInfo.BildBreite1,m_ShopInfo.BildHoehe1),sChecksum);
+									m_Sync.AddArtikelDatei(m_gSessionId,iArtikelId,bIstBild,2,i,sFilename,sMimeType,resizeImage(arrImageData,m_ShopInfo.BildBreite2,m_ShopInfo.BildHoehe2),sChecksum);
+									m_Sync.AddArtikelDatei(m_gSessionId,iArtikelId,bIstBild,3,i,sFilename,sMimeType,resizeImage(arrImageData,m_ShopInfo.BildBreite3,m_ShopInfo.BildHoehe3),sChecksum);
 								}
 								#endregion
 							}
@@ -1333,7 +1331,7 @@ namespace Teldevia.BusPro.WebSync
 									if (((string)drDatei[0]["checksumme"]).CompareTo(sChecksum) != 0)
 									{
 										this.m_sbPanelInfo.Text = "Datei \"" + sFilename + "\" wird übertragen...";
-										bool bUpdated = m_Sync.UpdateArtikelDatei(m_gSessionId,iArtikelId,(int)drDatei[0]["id"],bIstBild,0,i,sFilename,sMimeType,arrImageData,sChecksum);
+										m_Sync.UpdateArtikelDatei(m_gSessionId,iArtikelId,(int)drDatei[0]["id"],bIstBild,0,i,sFilename,sMimeType,arrImageData,sChecksum);
 										drDatei[0]["sync_state"] = 1;
 									}
 									else
@@ -1344,11 +1342,11 @@ namespace Teldevia.BusPro.WebSync
 									this.m_sbPanelInfo.Text = "Datei \"" + sFilename + "\" wird übertragen...";
 									foreach(DataRow drBild in drDatei)
 									{
-										bool bRemoved = m_Sync.RemoveArtikelDatei(m_gSessionId,iArtikelId,(int)drBild["id"]);
+										m_Sync.RemoveArtikelDatei(m_gSessionId,iArtikelId,(int)drBild["id"]);
 										drBild["sync_state"] = 1;
 									}
 
-									int iId = m_Sync.AddArtikelDatei(m_gSessionId,iArtikelId,bIstBild,0,i,sFilename,sMimeType,arrImageData,sChecksum);
+									m_Sync.AddArtikelDatei(m_gSessionId,iArtikelId,bIstBild,0,i,sFilename,sMimeType,arrImageData,sChecksum);
 								}
 								#endregion
 							}
@@ -1361,16 +1359,16 @@ namespace Teldevia.BusPro.WebSync
 							{
 								#region Bild nicht vorhanden
 								this.m_sbPanelInfo.Text = "Bild \"" + sFilename + "\" wird übertragen...";
-								int iNewId = m_Sync.AddArtikelDatei(m_gSessionId,iArtikelId,bIstBild,1,i,sFilename,sMimeType,resizeImage(arrImageData,m_ShopInfo.BildBreite1,m_ShopInfo.BildHoehe1),sChecksum);
-								iNewId = m_Sync.AddArtikelDatei(m_gSessionId,iArtikelId,bIstBild,2,i,sFilename,sMimeType,resizeImage(arrImageData,m_ShopInfo.BildBreite2,m_ShopInfo.BildHoehe2),sChecksum);
-								iNewId = m_Sync.AddArtikelDatei(m_gSessionId,iArtikelId,bIstBild,3,i,sFilename,sMimeType,resizeImage(arrImageData,m_ShopInfo.BildBreite3,m_ShopInfo.BildHoehe3),sChecksum);
+								m_Sync.AddArtikelDatei(m_gSessionId,iArtikelId,bIstBild,1,i,sFilename,sMimeType,resizeImage(arrImageData,m_ShopInfo.BildBreite1,m_ShopInfo.BildHoehe1),sChecksum);
+								m_Sync.AddArtikelDatei(m_gSessionId,iArtikelId,bIstBild,2,i,sFilename,sMimeType,resizeImage(arrImageData,m_ShopInfo.BildBreite2,m_ShopInfo.BildHoehe2),sChecksum);
+								m_Sync.AddArtikelDatei(m_gSessionId,iArtikelId,bIstBild,3,i,sFilename,sMimeType,resizeImage(arrImageData,m_ShopInfo.BildBreite3,m_ShopInfo.BildHoehe3),sChecksum);
 								#endregion
 							}
 							else
 							{
 								#region keine Bilddatei nicht vorhanden
 								this.m_sbPanelInfo.Text = "Datei \"" + sFilename + "\" wird übertragen...";
-								int iId = m_Sync.AddArtikelDatei(m_gSessionId,iArtikelId,bIstBild,0,i,sFilename,sMimeType,arrImageData,sChecksum);
+								m_Sync.AddArtikelDatei(m_gSessionId,iArtikelId,bIstBild,0,i,sFilename,sMimeType,arrImageData,sChecksum);
 								#endregion
 							}
 							#endregion
@@ -1393,8 +1391,6 @@ namespace Teldevia.BusPro.WebSync
                     }
                 }
 			}
-            dsSyncInfoFiles = null;
-            srqFilenameList = null;
         }
 
         private byte[] resizeImage(byte[] bSrcImage, int iNewMaxWidth, int iNewMaxHeight)
@@ -1431,7 +1427,6 @@ namespace Teldevia.BusPro.WebSync
 
             byte[] arrNewImage = destStream.ToArray();
             destStream.Close();
-            destStream = null;
 
             return arrNewImage;
         }
@@ -1630,7 +1625,7 @@ namespace Teldevia.BusPro.WebSync
                         {
                             DataTable dtTemp = new DataTable("tabFields");
                             for (int i = 18; i < substrings.Length; i++)
-                                dtTemp.Columns.Add("f" + Convert.ToInt32(i-17).ToString(),typeof(string));
+                                dtTemp.Columns.Add("f" + (i-17).ToString(),typeof(string));
                             DataRow drTemp = dtTemp.NewRow();
                             for (int i = 18; i < substrings.Length; i++)
                                 drTemp[i-18] = substrings[i];
@@ -1670,7 +1665,7 @@ namespace Teldevia.BusPro.WebSync
                 if (drSyncInfos.Length == 0)
 				{
 					this.m_sbPanelInfo.Text = "Upload von Kunde " + drDebi.kundennummer + "...";
-					int iId = m_Sync.AddDebitor(m_gSessionId,this.getSsDebitorData(drDebi));
+					m_Sync.AddDebitor(m_gSessionId,this.getSsDebitorData(drDebi));
 					drDebi.sync_state = 1;
 				}
 				else if (drSyncInfos.Length == 1)
@@ -1679,7 +1674,7 @@ namespace Teldevia.BusPro.WebSync
 					this.m_sbPanelInfo.Text = "Aktualisierung von Debitor " + ssDebi.Kundennummer + "...";
 					if (((string)drSyncInfos[0]["checksumme"]).CompareTo(ssDebi.Checksumme) != 0)
 					{
-						bool bUpdated = m_Sync.UpdateDebitor(m_gSessionId,ssDebi);
+						m_Sync.UpdateDebitor(m_gSessionId,ssDebi);
 					}
 				}
 				else
@@ -1698,7 +1693,7 @@ namespace Teldevia.BusPro.WebSync
             {
                 this.m_sbPanelInfo.Text = "Löschen von Kunden...";
                 int[] arrDebiIdsToRemove = (int[])alDebiIdsToRemove.ToArray(typeof(int));
-                bool bRemoved = m_Sync.RemoveDebitor(m_gSessionId,arrDebiIdsToRemove);
+                m_Sync.RemoveDebitor(m_gSessionId,arrDebiIdsToRemove);
             }
         }
 		
@@ -1834,7 +1829,7 @@ namespace Teldevia.BusPro.WebSync
                 if (drSyncInfos.Length == 0)
 				{
 					this.m_sbPanelInfo.Text = "Upload von Spezialpreis " + drSpez.datensatznummer + "...";
-					int iId = m_Sync.AddSpezialpreis(m_gSessionId,this.getSsSpezialpreisData(drSpez));
+					m_Sync.AddSpezialpreis(m_gSessionId,this.getSsSpezialpreisData(drSpez));
 					drSpez.sync_state = 1;
 				}
 				else if (drSyncInfos.Length == 1)
@@ -1843,7 +1838,7 @@ namespace Teldevia.BusPro.WebSync
 					this.m_sbPanelInfo.Text = "Aktualisierung von Spezialpreis " + ssSpez.Datensatznummer + "...";
 					if (((string)drSyncInfos[0]["checksumme"]).CompareTo(ssSpez.Checksumme) != 0)
 					{
-						bool bUpdated = m_Sync.UpdateSpezialpreis(m_gSessionId,ssSpez);
+						m_Sync.UpdateSpezialpreis(m_gSessionId,ssSpez);
 					}
 				}
 				else
@@ -1862,7 +1857,7 @@ namespace Teldevia.BusPro.WebSync
             {
                 this.m_sbPanelInfo.Text = "Löschen von Spezialpreisen...";
                 int[] arrSpezIdsToRemove = (int[])alSpezialIdsToRemove.ToArray(typeof(int));
-                bool bRemoved = m_Sync.RemoveSpezialpreis(m_gSessionId,arrSpezIdsToRemove);
+                m_Sync.RemoveSpezialpreis(m_gSessionId,arrSpezIdsToRemove);
             }
         }
 		
